@@ -55,6 +55,12 @@ namespace Turbine
 		public  VarHash Var;
 		public  VarHash Variable;
 
+		public TurbineMobile()
+		{
+			PreInit();
+			Init();
+		}
+
 		/// <summary>
 		/// Writes outSize bytes of native media memory straight to the HTTP response, with a
 		/// content type chosen from familyType. Returns false when there is no current HTTP context
@@ -159,6 +165,22 @@ namespace Turbine
 			}
 
 			return true;
+		}
+
+		int getVarInt( string name )
+		{
+			int nvalue;
+			IntPtr nameip;
+
+			nameip = Marshal.StringToHGlobalAuto( name );
+
+			nvalue = Functions.TurbineGetVarInt( m_turbine,
+				(ushort*)nameip.ToPointer(),
+				0 );
+
+			Marshal.FreeHGlobal( nameip );
+
+			return nvalue;
 		}
 
 		/// <summary>
@@ -302,6 +324,61 @@ namespace Turbine
 			m_pdfPermissions = "";
 			m_pdfUserPassword = "";
 			m_pdfOwnerPassword = "";
+		}
+
+		/// <summary>
+		/// Runs once: creates the engine for the request's folder (the application's outside a
+		/// request), so relative paths resolve there, and hands it the defaults that PreInit set.
+		/// </summary>
+		protected void Init()
+		{
+			HttpContext hc;
+			IntPtr ip;
+
+			if( m_alreadyInitialized == true ) {
+				return;
+			}
+
+			m_alreadyInitialized = true;
+			m_baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+			hc = HttpContext.Current;
+			if( hc != null ) {
+				String userAgent = hc.Request.UserAgent;
+
+				m_baseDirectory = System.IO.Path.GetDirectoryName( hc.Request.PhysicalPath );
+
+				if( userAgent != null ) {
+					// IE asks first for the content type of embedded media under this agent.
+					m_isIESkipRequest = ( userAgent == "contype" );
+					m_isIE = m_isIESkipRequest || userAgent.IndexOf( "MSIE" ) >= 0;
+				}
+			}
+
+			ip = Marshal.StringToHGlobalAuto( m_baseDirectory );
+			m_turbine = Functions.TurbineNew( (ushort*)ip.ToPointer() );
+			Marshal.FreeHGlobal( ip );
+
+			if( m_turbine == null ) {
+				throw( new System.Exception( "Out of memory" ) );
+			}
+
+			Width = m_width;
+			Height = m_height;
+			set_Var( "media.color.red", m_color.R );
+			set_Var( "media.color.green", m_color.G );
+			set_Var( "media.color.blue", m_color.B );
+			FrameRate = m_frameRate;
+			Compress = m_compress;
+			Protect = m_protect;
+			Debug = m_debug;
+			FlashVersion = m_flashVersion;
+			PDFVersion = m_pdfVersion;
+			PDFPermissions = m_pdfPermissions;
+			PDFUserPassword = m_pdfUserPassword;
+			PDFOwnerPassword = m_pdfOwnerPassword;
+			Log = m_log;
+			LogTo = m_logTo;
 		}
 
 		/// <summary>
@@ -562,6 +639,69 @@ namespace Turbine
 			return GenerateToMemory( "flash" );
 		}
 
+		// ====================================================================
+		int FamilyType( string mediaType )
+		{
+			int familyType;
+			IntPtr mtip;
+
+			mtip = Marshal.StringToHGlobalAuto( mediaType );
+
+			familyType = Functions.TurbineGetFamilyTypeForMediaType( m_turbine,
+				(ushort*)mtip.ToPointer() );
+
+			Marshal.FreeHGlobal( mtip );
+
+			return familyType;
+		}
+
+		/// <summary>
+		/// Sends the media to the browser; answers false outside a request, without an engine, or
+		/// when IEOptimize has skipped this request.
+		/// </summary>
+		protected bool Generate( string mediaType )
+		{
+			if( m_turbine == null || m_isIESkipped == true ) {
+				return false;
+			}
+
+			byte[] buf = (byte[])GenerateToMemory( mediaType );
+
+			fixed( byte* pMemory = buf ) {
+				return FlushMovie( FamilyType( mediaType ), pMemory, buf.Length, null );
+			}
+		}
+
+		/// <summary>
+		/// The media as a byte array; a cache arranged by CacheMedia is filled from it.
+		/// </summary>
+		protected Array GenerateToMemory( string mediaType )
+		{
+			if( m_turbine == null ) {
+				return null;
+			}
+
+			int outSize;
+			byte[] buf;
+			void* pMemory;
+
+			pMemory = Functions.TurbineGenerateToMemory( m_turbine,
+				FamilyType( mediaType ), &outSize );
+
+			if( pMemory == null ) {
+				if( m_turbine->lastErrorCode == ERR_OUT_OF_MEMORY ) {
+					throw( new System.Exception( "Out of memory generating media" ) );
+				}
+
+				throw( new System.Exception( "Error generating media" ) );
+			}
+
+			buf = new byte[outSize];
+			Marshal.Copy( new IntPtr( pMemory ), buf, 0, outSize );
+
+			return buf;
+		}
+
 		public bool Cache( string expires )
 		{
 			return Cache( expires, "" );
@@ -570,6 +710,59 @@ namespace Turbine
 		public bool ServeCached( string reference )
 		{
 			return ServeCached( reference, "" );
+		}
+
+		/// <summary>
+		/// Serves the current request's URL from the cache where it is there. Else the media that
+		/// this page generates next is cached under that URL, and the answer is false.
+		/// </summary>
+		protected bool Cache( string expires, string mediaType )
+		{
+			HttpContext hc = HttpContext.Current;
+
+			if( hc == null ) {
+				return false;
+			}
+
+			String reference = hc.Request.Url.ToString();
+
+			if( ServeCached( reference, mediaType ) == true ) {
+				return true;
+			}
+
+			CacheMedia( reference, expires, mediaType );
+
+			return false;
+		}
+
+		/// <summary>
+		/// Sends the media cached under reference, with its expiry, where it has not expired.
+		/// </summary>
+		protected bool ServeCached( string reference, string mediaType )
+		{
+			if( m_turbine == null ) {
+				return false;
+			}
+
+			int familyType, outSize;
+			long expires;
+			void* pMemory;
+			IntPtr ip;
+
+			familyType = FamilyType( mediaType );
+			ip = Marshal.StringToHGlobalAuto( reference );
+
+			pMemory = Functions.TurbineGetCached( m_turbine,
+				(ushort*)ip.ToPointer(), &outSize, &expires );
+
+			Marshal.FreeHGlobal( ip );
+
+			if( pMemory == null ) {
+				return false;
+			}
+
+			return FlushMovie( familyType, pMemory, outSize,
+				new DateTime( 1970, 1, 1, 0, 0, 0, DateTimeKind.Utc ).AddSeconds( expires ).ToString( "R" ) );
 		}
 		
 		public bool CacheMedia( string reference, string expires )
@@ -633,6 +826,29 @@ namespace Turbine
 		protected bool IEOptimize()
 		{
 			return IEOptimize( "" );
+		}
+
+		/// <summary>
+		/// On IE's content-type probe, sends only the content type of the media (of
+		/// m_isIEForceFamilyType when mediaType is ""), with an empty body, and marks the request
+		/// skipped so that a later Generate sends nothing.
+		/// </summary>
+		protected bool IEOptimize( string mediaType )
+		{
+			byte none = 0;
+			int familyType = m_isIEForceFamilyType;
+
+			if( m_turbine == null || m_isIE == false || m_isIESkipRequest == false ) {
+				return false;
+			}
+
+			if( mediaType != "" ) {
+				familyType = FamilyType( mediaType );
+			}
+
+			m_isIESkipped = FlushMovie( familyType, &none, 0, null );
+
+			return m_isIESkipped;
 		}
 
 		/// <summary>
@@ -1530,6 +1746,30 @@ namespace Turbine
 		{
 			return GenerateHTMLFirst( "" );
 		}
+
+		/// <summary>
+		/// On the page's own request, sends a page that embeds the media from this page's URL with
+		/// turbinemedia=1 added; that request gets the media. MML is generated at once.
+		/// </summary>
+		protected bool GenerateHTMLFirst( string mediaType )
+		{
+			HttpContext hc = HttpContext.Current;
+			String url;
+
+			if( m_turbine == null || hc == null || hc.Request.QueryString["turbinemedia"] != null ||
+				FamilyType( mediaType ) == (int)TurbineFamilyType.TurbineMML ) {
+				return Generate( mediaType );
+			}
+
+			url = hc.Request.RawUrl;
+			url += ( url.IndexOf( '?' ) < 0 ? "?" : "&" ) + "turbinemedia=1";
+
+			hc.Response.ContentType = "text/html";
+			hc.Response.Write( "<html><body><embed src=\"" + HttpUtility.HtmlAttributeEncode( url ) +
+				"\" width=\"" + Width + "\" height=\"" + Height + "\"/></body></html>" );
+
+			return true;
+		}
 	
 		[DescriptionAttribute( "Get Configuration Information" )] 
 		[BrowsableAttribute( false )] 
@@ -1851,7 +2091,7 @@ namespace Turbine
 		{
 			// Any value other than ANSI selects Shift-JIS.
 			set {
-				if( value == TurbineCodePage.TurbineCodePageANSI ) {
+				if( value == TurbineCodePage.tmCodePageANSI ) {
 					set_Variable( "media.flash.codepage", "ANSI" );
 				}
 				else {
