@@ -135,7 +135,10 @@ namespace Turbine
 					throw ex;
 				}
 
-				hc.Response.BinaryWrite( buf );
+				// Mono's response stream refuses an empty write, as on IE's content-type probe.
+				if( outSize > 0 ) {
+					hc.Response.BinaryWrite( buf );
+				}
 				return true;
 			}
 
