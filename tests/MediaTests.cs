@@ -46,7 +46,7 @@ namespace Turbine.Tests
 			Assert.Equal( "media", LogTo );
 			Assert.Equal( "", Key );
 			Assert.Equal( AppDomain.CurrentDomain.BaseDirectory, BaseDirectory );
-			Assert.StartsWith( "Turbine Mobile for .NET", Info );
+			Assert.Contains( "Base directory: " + BaseDirectory, Info );
 			Assert.Contains( "system.logto: media", Info );
 
 			Create( "<Font face=\"Arial\"/><Font size=\"2\" face='Serif'/><Font face=\"Arial\"/>" );
