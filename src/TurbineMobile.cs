@@ -586,14 +586,9 @@ namespace Turbine
 				return false;
 			}
 
-			IntPtr mtip, fnip;
+			IntPtr fnip;
 
-			mtip = Marshal.StringToHGlobalAuto( mediaType );
-
-			int familyType = Functions.TurbineGetFamilyTypeForMediaType( m_turbine,
-				(ushort*)mtip.ToPointer() );
-
-			Marshal.FreeHGlobal( mtip );
+			int familyType = FamilyType( mediaType );
 
 			fnip = Marshal.StringToHGlobalAuto( filename );
 			
@@ -668,15 +663,17 @@ namespace Turbine
 				return false;
 			}
 
-			byte[] buf = (byte[])GenerateToMemory( mediaType );
+			int familyType, outSize;
+			void* pMemory;
 
-			fixed( byte* pMemory = buf ) {
-				return FlushMovie( FamilyType( mediaType ), pMemory, buf.Length, null );
-			}
+			familyType = FamilyType( mediaType );
+			pMemory = GenerateToEngineMemory( familyType, &outSize );
+
+			return FlushMovie( familyType, pMemory, outSize, null );
 		}
 
 		/// <summary>
-		/// The media as a byte array; a cache arranged by CacheMedia is filled from it.
+		/// The media as a byte array.
 		/// </summary>
 		protected Array GenerateToMemory( string mediaType )
 		{
@@ -688,8 +685,23 @@ namespace Turbine
 			byte[] buf;
 			void* pMemory;
 
-			pMemory = Functions.TurbineGenerateToMemory( m_turbine,
-				FamilyType( mediaType ), &outSize );
+			pMemory = GenerateToEngineMemory( FamilyType( mediaType ), &outSize );
+
+			buf = new byte[outSize];
+			Marshal.Copy( new IntPtr( pMemory ), buf, 0, outSize );
+
+			return buf;
+		}
+
+		/// <summary>
+		/// The media in the engine's memory, which stays valid until the engine's next call; a
+		/// cache arranged by CacheMedia is filled from it.
+		/// </summary>
+		void* GenerateToEngineMemory( int familyType, int* outSize )
+		{
+			void* pMemory;
+
+			pMemory = Functions.TurbineGenerateToMemory( m_turbine, familyType, outSize );
 
 			if( pMemory == null ) {
 				if( m_turbine->lastErrorCode == ERR_OUT_OF_MEMORY ) {
@@ -699,10 +711,7 @@ namespace Turbine
 				throw( new System.Exception( "Error generating media" ) );
 			}
 
-			buf = new byte[outSize];
-			Marshal.Copy( new IntPtr( pMemory ), buf, 0, outSize );
-
-			return buf;
+			return pMemory;
 		}
 
 		public bool Cache( string expires )
@@ -783,21 +792,18 @@ namespace Turbine
 				return false;
 			}
 
-			IntPtr ptrr, ptre, ptrt;
+			IntPtr ptrr, ptre;
 
 			ptrr = Marshal.StringToHGlobalAuto( reference );
 			ptre = Marshal.StringToHGlobalAuto( expires );
-			ptrt = Marshal.StringToHGlobalAuto( mediaType );
 
-			int familyType = Functions.TurbineGetFamilyTypeForMediaType( m_turbine,
-				(ushort*)ptrt.ToPointer() );
+			int familyType = FamilyType( mediaType );
 			
 			if( Functions.TurbineOptimize( m_turbine,
 				(ushort*)ptrr.ToPointer(),
 				(ushort*)ptre.ToPointer(),
 				familyType ) == 0 ) {
 
-				Marshal.FreeHGlobal( ptrt );
 				Marshal.FreeHGlobal( ptre );
 				Marshal.FreeHGlobal( ptrr );
 
@@ -809,7 +815,6 @@ namespace Turbine
 				throw( new System.Exception( "Error preparing to cache media" ) );
 			}
 
-			Marshal.FreeHGlobal( ptrt );
 			Marshal.FreeHGlobal( ptre );
 			Marshal.FreeHGlobal( ptrr );
 
