@@ -1236,6 +1236,10 @@ namespace Turbine
 			int rowNum;
 			IntPtr ip1, ip2, ip3, ip4;
 			
+			if( m_turbine == null ) {
+				return false;
+			}
+
 			ip4 = new System.IntPtr();
 
 			column = "";
@@ -1253,9 +1257,15 @@ namespace Turbine
 
 			ip1 = Marshal.StringToHGlobalAuto( dataSetName );
 			ip2 = Marshal.StringToHGlobalAuto( column );
-			Functions.TurbineMakeDataSet( m_turbine,
+			if( Functions.TurbineMakeDataSet( m_turbine,
 				(ushort*)ip1.ToPointer(),
-				(ushort*)ip2.ToPointer() );
+				(ushort*)ip2.ToPointer() ) == 0 ) {
+
+				Marshal.FreeHGlobal( ip1 );
+				Marshal.FreeHGlobal( ip2 );
+
+				return false;
+			}
 
 
 			for( rowNum = 0; rowNum < dataTable.Rows.Count; rowNum++ ) {
@@ -1277,8 +1287,15 @@ namespace Turbine
 			
 				ip3 = Marshal.StringToHGlobalAuto( row );
 				ip4 = ip3;
-				Functions.TurbineAddDataSetRow( m_turbine,
-					(ushort*)ip4.ToPointer() );
+				if( Functions.TurbineAddDataSetRow( m_turbine,
+					(ushort*)ip4.ToPointer() ) == 0 ) {
+
+					Marshal.FreeHGlobal( ip4 );
+					Marshal.FreeHGlobal( ip1 );
+					Marshal.FreeHGlobal( ip2 );
+
+					return false;
+				}
 
 				// Each row string is freed right after its own AddDataSetRow call; the name and
 				// column strings stay allocated until the loop ends.
@@ -1323,6 +1340,10 @@ namespace Turbine
 			int rowNum;
 			IntPtr ip1, ip2, ip3, ip4;
 			
+			if( m_turbine == null ) {
+				return false;
+			}
+
 			ip4 = new System.IntPtr();
 
 			column = "";
@@ -1339,9 +1360,15 @@ namespace Turbine
 
 			ip1 = Marshal.StringToHGlobalAuto( dataSetName );
 			ip2 = Marshal.StringToHGlobalAuto( column );
-			Functions.TurbineMakeDataSet( m_turbine,
+			if( Functions.TurbineMakeDataSet( m_turbine,
 				(ushort*)ip1.ToPointer(),
-				(ushort*)ip2.ToPointer() );
+				(ushort*)ip2.ToPointer() ) == 0 ) {
+
+				Marshal.FreeHGlobal( ip1 );
+				Marshal.FreeHGlobal( ip2 );
+
+				return false;
+			}
 
 
 			for( rowNum = 0; rowNum < dataView.Count; rowNum++ ) {
@@ -1360,8 +1387,15 @@ namespace Turbine
 			
 				ip3 = Marshal.StringToHGlobalAuto( row );
 				ip4 = ip3;
-				Functions.TurbineAddDataSetRow( m_turbine,
-					(ushort*)ip4.ToPointer() );
+				if( Functions.TurbineAddDataSetRow( m_turbine,
+					(ushort*)ip4.ToPointer() ) == 0 ) {
+
+					Marshal.FreeHGlobal( ip4 );
+					Marshal.FreeHGlobal( ip1 );
+					Marshal.FreeHGlobal( ip2 );
+
+					return false;
+				}
 
 				Marshal.FreeHGlobal( ip4 );				
 			}

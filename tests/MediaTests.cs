@@ -160,6 +160,13 @@ namespace Turbine.Tests
 			Assert.Equal( "a,b", GetDataSetValue( "table", "text", 0 ) );
 			Assert.True( DataSetFromDataView( new DataView( table ), "view" ) );
 			Assert.Equal( 1, GetDataSetRowCount( "view" ) );
+			// A table without a name makes no data set, and its rows land in no other one.
+			DataTable unnamed = table.Clone();
+			unnamed.TableName = "";
+			unnamed.Rows.Add( "2", "c" );
+			Assert.False( DataSetFromDataTable( unnamed ) );
+			Assert.False( DataSetFromDataView( new DataView( unnamed ) ) );
+			Assert.Equal( 1, GetDataSetRowCount( "view" ) );
 
 			Assert.Equal( "DataSetRow parameter must be a comma-separated list of values", Error( () => AddDataSetRow( "one" ) ) );
 			Assert.Equal( "Columns parameter must be comma-separated", Error( () => MakeDataSet( "x", "a,,b" ) ) );
