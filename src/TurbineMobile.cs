@@ -124,16 +124,9 @@ namespace Turbine
 				// The managed buffer must be exactly outSize bytes, because Marshal.Copy reads
 				// that many bytes from pMemory and BinaryWrite sends the whole array.
 				buf = new byte[outSize];
-				buf.Initialize();
+				ip = new IntPtr( pMemory );
 
-				try {
-					ip = new IntPtr( pMemory );
-
-					Marshal.Copy( ip, buf, 0, outSize );
-				}
-				catch( Exception ex ) {
-					throw ex;
-				}
+				Marshal.Copy( ip, buf, 0, outSize );
 
 				// Mono's response stream refuses an empty write, as on IE's content-type probe.
 				if( outSize > 0 ) {
@@ -151,7 +144,7 @@ namespace Turbine
 		bool getVarBool( string name )
 		{
 			int nvalue;
-			IntPtr nameip, valueip;
+			IntPtr nameip;
 
 			nameip = Marshal.StringToHGlobalAuto( name );
 
@@ -197,8 +190,6 @@ namespace Turbine
 			IntPtr nameip, valueip;
 
 			if( m_turbine != null ) {
-				int err_num;
-
 				nameip = Marshal.StringToHGlobalAuto( name );
 				valueip = Marshal.StringToHGlobalAuto( value );
 
@@ -206,7 +197,7 @@ namespace Turbine
 					(ushort*)nameip.ToPointer(),
 					(ushort*)valueip.ToPointer()) == 0 ) {
 
-					switch( err_num = m_turbine->lastErrorCode ) {
+					switch( m_turbine->lastErrorCode ) {
 						case ERR_BAD_INPUT_PARAMETER:
 							error = "Variable name is too big";
 							break;
@@ -463,8 +454,6 @@ namespace Turbine
 				return false;
 			}
 
-			TurbineClass *tc = (TurbineClass *)m_turbine;
-
 			IntPtr varNamesip, toFormatip, arrayNameip, instanceNameip;
 
 			varNamesip = Marshal.StringToHGlobalAuto( varNames );
@@ -478,7 +467,7 @@ namespace Turbine
 				(ushort*)arrayNameip.ToPointer(),
 				(ushort*)instanceNameip.ToPointer()) == 0 ) {
 
-                switch( tc->lastErrorCode ) {
+                switch( m_turbine->lastErrorCode ) {
 					case ERR_OUT_OF_MEMORY:
 						error = "Out of memory Publishing variables";
 						break;
@@ -1234,13 +1223,11 @@ namespace Turbine
 			int colNum;
 			String column, row, value;
 			int rowNum;
-			IntPtr ip1, ip2, ip3, ip4;
+			IntPtr dsip, colip, drip;
 			
 			if( m_turbine == null ) {
 				return false;
 			}
-
-			ip4 = new System.IntPtr();
 
 			column = "";
 			// Column names are joined with commas: columns A and B give "A,B".
@@ -1255,14 +1242,14 @@ namespace Turbine
 				}
 			}
 
-			ip1 = Marshal.StringToHGlobalAuto( dataSetName );
-			ip2 = Marshal.StringToHGlobalAuto( column );
+			dsip = Marshal.StringToHGlobalAuto( dataSetName );
+			colip = Marshal.StringToHGlobalAuto( column );
 			if( Functions.TurbineMakeDataSet( m_turbine,
-				(ushort*)ip1.ToPointer(),
-				(ushort*)ip2.ToPointer() ) == 0 ) {
+				(ushort*)dsip.ToPointer(),
+				(ushort*)colip.ToPointer() ) == 0 ) {
 
-				Marshal.FreeHGlobal( ip1 );
-				Marshal.FreeHGlobal( ip2 );
+				Marshal.FreeHGlobal( dsip );
+				Marshal.FreeHGlobal( colip );
 
 				return false;
 			}
@@ -1285,25 +1272,24 @@ namespace Turbine
 					}
 				}
 			
-				ip3 = Marshal.StringToHGlobalAuto( row );
-				ip4 = ip3;
+				drip = Marshal.StringToHGlobalAuto( row );
 				if( Functions.TurbineAddDataSetRow( m_turbine,
-					(ushort*)ip4.ToPointer() ) == 0 ) {
+					(ushort*)drip.ToPointer() ) == 0 ) {
 
-					Marshal.FreeHGlobal( ip4 );
-					Marshal.FreeHGlobal( ip1 );
-					Marshal.FreeHGlobal( ip2 );
+					Marshal.FreeHGlobal( drip );
+					Marshal.FreeHGlobal( dsip );
+					Marshal.FreeHGlobal( colip );
 
 					return false;
 				}
 
 				// Each row string is freed right after its own AddDataSetRow call; the name and
 				// column strings stay allocated until the loop ends.
-				Marshal.FreeHGlobal( ip4 );				
+				Marshal.FreeHGlobal( drip );				
 			}
 
-			Marshal.FreeHGlobal( ip1 );
-			Marshal.FreeHGlobal( ip2 );
+			Marshal.FreeHGlobal( dsip );
+			Marshal.FreeHGlobal( colip );
 
 			return true;
 		}
@@ -1338,13 +1324,11 @@ namespace Turbine
 			int colNum;
 			String column, row, value;
 			int rowNum;
-			IntPtr ip1, ip2, ip3, ip4;
+			IntPtr dsip, colip, drip;
 			
 			if( m_turbine == null ) {
 				return false;
 			}
-
-			ip4 = new System.IntPtr();
 
 			column = "";
 			for( colNum = 0; colNum < dataView.Table.Columns.Count; colNum++ ) {
@@ -1358,14 +1342,14 @@ namespace Turbine
 				}
 			}
 
-			ip1 = Marshal.StringToHGlobalAuto( dataSetName );
-			ip2 = Marshal.StringToHGlobalAuto( column );
+			dsip = Marshal.StringToHGlobalAuto( dataSetName );
+			colip = Marshal.StringToHGlobalAuto( column );
 			if( Functions.TurbineMakeDataSet( m_turbine,
-				(ushort*)ip1.ToPointer(),
-				(ushort*)ip2.ToPointer() ) == 0 ) {
+				(ushort*)dsip.ToPointer(),
+				(ushort*)colip.ToPointer() ) == 0 ) {
 
-				Marshal.FreeHGlobal( ip1 );
-				Marshal.FreeHGlobal( ip2 );
+				Marshal.FreeHGlobal( dsip );
+				Marshal.FreeHGlobal( colip );
 
 				return false;
 			}
@@ -1385,23 +1369,22 @@ namespace Turbine
 					}
 				}
 			
-				ip3 = Marshal.StringToHGlobalAuto( row );
-				ip4 = ip3;
+				drip = Marshal.StringToHGlobalAuto( row );
 				if( Functions.TurbineAddDataSetRow( m_turbine,
-					(ushort*)ip4.ToPointer() ) == 0 ) {
+					(ushort*)drip.ToPointer() ) == 0 ) {
 
-					Marshal.FreeHGlobal( ip4 );
-					Marshal.FreeHGlobal( ip1 );
-					Marshal.FreeHGlobal( ip2 );
+					Marshal.FreeHGlobal( drip );
+					Marshal.FreeHGlobal( dsip );
+					Marshal.FreeHGlobal( colip );
 
 					return false;
 				}
 
-				Marshal.FreeHGlobal( ip4 );				
+				Marshal.FreeHGlobal( drip );				
 			}
 
-			Marshal.FreeHGlobal( ip1 );
-			Marshal.FreeHGlobal( ip2 );
+			Marshal.FreeHGlobal( dsip );
+			Marshal.FreeHGlobal( colip );
 
 			return true;
 		}
@@ -1596,7 +1579,7 @@ namespace Turbine
 			else {
 				if( Functions.TurbineLoad( m_turbine,
 						(ushort*)locip.ToPointer(),
-						(ushort*)0 ) == 0) {		// null convert to ushort*
+						null ) == 0) {
 					// Failed
 					Marshal.FreeHGlobal( locip );
 
@@ -1695,7 +1678,7 @@ namespace Turbine
 			else {
 				rc = Functions.TurbineCreate( m_turbine,
 					(ushort*)mmlip.ToPointer(),
-					(ushort*)0 );	// null convert to ushort*
+					null );
 			}
 
 			Marshal.FreeHGlobal( mmlip );
@@ -1974,9 +1957,9 @@ namespace Turbine
 				Color color = m_color;
 
 				if( m_turbine != null ) {
-					color = Color.FromArgb( (int)getVarInt( "media.color.red" ),
-						(int)getVarInt( "media.color.green" ),
-						(int)getVarInt( "media.color.blue" ) );
+					color = Color.FromArgb( getVarInt( "media.color.red" ),
+						getVarInt( "media.color.green" ),
+						getVarInt( "media.color.blue" ) );
 				}
 				return( color );
 			}
@@ -1993,7 +1976,7 @@ namespace Turbine
 					return( m_frameRate );
 				}
 
-				return( (int)getVarInt( "media.framerate" ) );
+				return( getVarInt( "media.framerate" ) );
 			}
 
 			set {
